@@ -1,7 +1,10 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization.Json;
+using System.Text;
 using System.Windows.Forms;
 using DalviVanStarter;
 using GarneLio;
@@ -48,6 +51,17 @@ namespace DalviVan.Tests
 			using (WebClient client = new WebClient()) {
 				return client.DownloadString("http://localhost:" + (port == 0 ? DalviVanRegistry.GetPort() : port) + "/" + pathAndQuery);
 			}
+		}
+
+		/// <summary>
+		/// The devices that a discovery call lists, from its answer cb({...}).
+		/// </summary>
+		public static Response Results(string call)
+		{
+			string answer = Get(call + "?callback=cb&discoveryMode=results");
+			Assert.StartsWith("cb({", answer);
+			byte[] json = Encoding.UTF8.GetBytes(answer.Substring(3, answer.Length - 4));
+			return (Response)new DataContractJsonSerializer(typeof(Response)).ReadObject(new MemoryStream(json));
 		}
 	}
 }

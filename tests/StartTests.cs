@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using DalviVanStarter;
 using GarneLio;
@@ -59,6 +60,29 @@ namespace DalviVan.Tests
 
 				console.StandardInput.WriteLine();
 				Assert.True(console.WaitForExit(20000));
+			}
+		}
+
+		[Fact]
+		public void ServiceCallsAreLoggedOnlyWhenLoggingIsOn()
+		{
+			string logDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			string log = Path.Combine(logDir, "DalviVan.log");
+			Directory.CreateDirectory(logDir);
+			DalviVanRegistry.SetLogDir(logDir);
+			NotificationIcon icon = Service.Start();
+			try {
+				DalviVanRegistry.SetLogging(true);
+				Service.Get("getinfo?callback=cb");
+				Assert.Contains("GarneLio - Sending response to client cb(", File.ReadAllText(log));
+
+				DalviVanRegistry.SetLogging(false);
+				File.Delete(log);
+				Service.Get("getinfo?callback=cb");
+				Assert.False(File.Exists(log));
+			} finally {
+				DalviVanRegistry.SetLogging(false);
+				Service.Click(icon, "Stop");
 			}
 		}
 	}

@@ -171,7 +171,7 @@ namespace GarneLio
 		public static void SetLogging (bool logging)
 		{
 			RegistryKey key = GetDalviVanKey ();
-			key.SetValue ("logging", logging, RegistryValueKind.String);
+			key.SetValue ("logging", logging.ToString (), RegistryValueKind.String);
 			sLogging = logging;
 		}
 		

@@ -93,7 +93,7 @@ namespace GarneLio
 			Logger.log("Discovery - Interrupting thread");
 			Logger.log("Discovery - Setting status for " + discoveryType + " to " + status);
 
-			while (!STATUS_DONE.Equals(status))
+			while (!STATUS_DONE.Equals(status) && !getStatusWhenInterrupted().Equals(status))
 			{
 			   Logger.log("Discovery - Current status for " + discoveryType + ": " + status);
 			   Logger.log("Waiting for previous discovery to stop for " + discoveryType);
@@ -133,7 +133,6 @@ namespace GarneLio
 			IPEndPoint broadcast = new IPEndPoint(IPAddress.Parse(groupAddress), port);
 			udpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 			udpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-			udpSocket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
 			udpSocket.Bind(localEndpoint);
 			udpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(broadcast.Address, IPAddress.Any));
 			udpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, (Int32)2);

@@ -55,5 +55,16 @@ namespace GarneLio
 		 this.response = response;
 	  }
 
+	  public override bool Equals(object obj)
+	  {
+		 DiscoveryResponse other = obj as DiscoveryResponse;
+		 return other != null && ip == other.ip && port == other.port && response == other.response;
+	  }
+
+	  public override int GetHashCode()
+	  {
+		 return (ip + ":" + port + ":" + response).GetHashCode();
+	  }
+
    }
 }
