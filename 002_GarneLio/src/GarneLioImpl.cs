@@ -193,7 +193,7 @@ namespace GarneLio
                     Logger.log("Response time " + (end - start).TotalMilliseconds);
                     Logger.log("Connection status 1 " + client.Connected);
 
-                    string result = new String(buffer);
+                    string result = new String(buffer, 0, totalBytes);
 
                     Logger.log("Response : " + result);
 
