@@ -25,7 +25,7 @@ namespace DalviVan.Tests
 		public void GcDiscoveryListsARepeatedAnnouncementOnce()
 		{
 			Assert.Equal("cb(({'result':'ok'}))", Service.Get("gcdiscovery?callback=cb&discoveryTime=2&discoveryMode=init"));
-			Thread.Sleep(500);
+			Thread.Sleep(1000);
 			using (UdpClient device = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) {
 				byte[] announcement = Encoding.UTF8.GetBytes("announce extender 1");
 				IPEndPoint group = new IPEndPoint(IPAddress.Parse("239.255.250.250"), 9131);
