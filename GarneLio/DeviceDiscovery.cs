@@ -66,11 +66,9 @@ namespace GarneLio
 	  {
 		 Response resp = new Response();
 
-		 DiscoveryResponse response;
 		 Device dev;
-		 foreach (DiscoveryResponse response_loopVariable in responses)
+		 foreach (DiscoveryResponse response in responses)
 		 {
-			response = response_loopVariable;
 			dev = new Device();
 			dev.location = response.ip;
 			dev.port = response.port;
@@ -121,21 +119,20 @@ namespace GarneLio
 	  {
 		 status = STATUS_BUSY;
 		 responses.Clear();
-		 String result = "OK";
 		 Logger.log("Starting discovery for group " + groupAddress);
 
 		 try
 		 {
 
 			IPEndPoint localEndpoint = new IPEndPoint(IPAddress.Any, respPort);
-			EndPoint localEndpointEp = (EndPoint)localEndpoint;
+			EndPoint localEndpointEp = localEndpoint;
 
 			IPEndPoint broadcast = new IPEndPoint(IPAddress.Parse(groupAddress), port);
 			udpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 			udpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			udpSocket.Bind(localEndpoint);
 			udpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(broadcast.Address, IPAddress.Any));
-			udpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, (Int32)2);
+			udpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 2);
 			udpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastLoopback, true);
 			Logger.log("UDP-Socket setup done...\r\n");
 
@@ -204,8 +201,6 @@ namespace GarneLio
 		 {
 			Logger.log(e.Message);
 			Logger.log(e.StackTrace);
-			result = e.Message;
-
 		 }
 		 finally
 		 {

@@ -41,11 +41,9 @@ namespace GarneLio
 	  public override string buildResponse()
 	  {
 		 Response resp = new Response();
-		 Device dev;
 
-		 foreach (Device loopVar in mediaInfo.Values)
+		 foreach (Device dev in mediaInfo.Values)
 		 {
-			dev = loopVar;
 			resp.devices.Add(dev);
 		 }
 

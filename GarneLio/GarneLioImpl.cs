@@ -379,7 +379,6 @@ namespace GarneLio
             {
                 MemoryStream ms = new MemoryStream();
                 DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(T));
-                DataContractJsonSerializerSettings dataContractJsonSerializerSettings = new DataContractJsonSerializerSettings();
                 ser.WriteObject(ms, t);
                 String jsonString = Encoding.UTF8.GetString(ms.ToArray());
                 ms.Close();

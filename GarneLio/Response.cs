@@ -75,8 +75,7 @@ namespace GarneLio
 		 {
 			MemoryStream stream = new MemoryStream();
 			DataContractJsonSerializer ser = new DataContractJsonSerializer(this.GetType());
-			DataContractJsonSerializerSettings s = new DataContractJsonSerializerSettings();
-			ser.WriteObject((Stream)stream, this);
+			ser.WriteObject(stream, this);
 			String json = Encoding.GetEncoding("ISO-8859-1").GetString(stream.ToArray());
 			stream.Close();
 			return json;
