@@ -8,7 +8,7 @@ namespace DalviVanStarter
 {
 	public class DalviVanSettings : System.Windows.Forms.Form
 	{
-		private System.Windows.Forms.Label label1;
+		private System.Windows.Forms.Label lblLogDir;
 		private System.Windows.Forms.TextBox tbLogDir;
 		private System.Windows.Forms.Label lblExtIp;
 		private System.Windows.Forms.Label lblExtPort;
@@ -44,8 +44,8 @@ namespace DalviVanStarter
 			tbExtPort.Text = DalviVanRegistry.GetExtPort().ToString();
 			cbLogging.Checked = DalviVanRegistry.GetLogging();
 			tbLogDir.Text = DalviVanRegistry.GetLogDir();
-			// The invalid extender port label starts hidden from the designer and is only ever
-			// shown here, never hidden again.
+			// The invalid port label already starts hidden from the designer. OK shows it, and
+			// nothing hides it again.
 			lblInvalidPort.Visible = false;
 		}
 		
@@ -133,7 +133,7 @@ namespace DalviVanStarter
 			this.lblExtPort = new System.Windows.Forms.Label();
 			this.lblExtIp = new System.Windows.Forms.Label();
 			this.tbLogDir = new System.Windows.Forms.TextBox();
-			this.label1 = new System.Windows.Forms.Label();
+			this.lblLogDir = new System.Windows.Forms.Label();
 			this.SuspendLayout();
 			// 
 			// lblUrl
@@ -275,14 +275,14 @@ namespace DalviVanStarter
 			this.tbLogDir.Size = new System.Drawing.Size(385, 20);
 			this.tbLogDir.TabIndex = 16;
 			// 
-			// label1
+			// lblLogDir
 			// 
-			this.label1.Location = new System.Drawing.Point(4, 176);
-			this.label1.Name = "label1";
-			this.label1.Size = new System.Drawing.Size(76, 20);
-			this.label1.TabIndex = 15;
-			this.label1.Text = "Log Dir";
-			this.label1.TextAlign = System.Drawing.ContentAlignment.TopRight;
+			this.lblLogDir.Location = new System.Drawing.Point(4, 176);
+			this.lblLogDir.Name = "lblLogDir";
+			this.lblLogDir.Size = new System.Drawing.Size(76, 20);
+			this.lblLogDir.TabIndex = 15;
+			this.lblLogDir.Text = "Log Dir";
+			this.lblLogDir.TextAlign = System.Drawing.ContentAlignment.TopRight;
 			// 
 			// DalviVanSettings
 			// 
@@ -290,7 +290,7 @@ namespace DalviVanStarter
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(565, 319);
 			this.Controls.Add(this.tbLogDir);
-			this.Controls.Add(this.label1);
+			this.Controls.Add(this.lblLogDir);
 			this.Controls.Add(this.lblInvalidExtPort);
 			this.Controls.Add(this.tbExtPort);
 			this.Controls.Add(this.tbExtIp);

@@ -125,7 +125,7 @@ namespace GarneLio
 		 {
 
 			IPEndPoint localEndpoint = new IPEndPoint(IPAddress.Any, respPort);
-			EndPoint localEndpointEp = localEndpoint;
+			EndPoint remoteEndpoint = localEndpoint;
 
 			IPEndPoint broadcast = new IPEndPoint(IPAddress.Parse(groupAddress), port);
 			udpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
@@ -150,35 +150,35 @@ namespace GarneLio
 
 			DateTime end = start.Add(new TimeSpan(0, 0, 0, discoveryTime));
 			DateTime send = start.Add(new TimeSpan(0, 0, 0, 10));
-			bool done = true;
-			while (done)
+			bool running = true;
+			while (running)
 			{
-			   DateTime treatUntil = DateTime.Now;
-			   if (treatUntil > end)
+			   DateTime now = DateTime.Now;
+			   if (now > end)
 			   {
 				  Logger.log("Discovery for " + discoveryType + " Time's up, quitting myself");
-				  done = false;
+				  running = false;
 				  break;
 			   }
-			   if (treatUntil > send)
+			   if (now > send)
 			   {
 				  udpSocket.SendTo(datagramSend, SocketFlags.None, broadcast);
-				  send = treatUntil.Add(new TimeSpan(0, 0, 0, 10));
+				  send = now.Add(new TimeSpan(0, 0, 0, 10));
 			   }
 
 			   if (DeviceDiscovery.STATUS_DONE.Equals(status) || DeviceDiscovery.STATUS_INTERRUPTED.Equals(status))
 			   {
 				  Logger.log("Discovery for " + discoveryType + " Interrupted, quitting myself");
-				  done = false;
+				  running = false;
 				  break;
 			   }
 
 			   if (udpSocket.Available > 0)
 			   {
-				  length = udpSocket.ReceiveFrom(datagramReceive, ref localEndpointEp);
+				  length = udpSocket.ReceiveFrom(datagramReceive, ref remoteEndpoint);
 				  String response = System.Text.Encoding.UTF8.GetString(datagramReceive, 0, length);
 				  response = parseResponse(response);
-				  IPEndPoint ep = (IPEndPoint)localEndpointEp;
+				  IPEndPoint ep = (IPEndPoint)remoteEndpoint;
 
 				  DiscoveryResponse discResp = new DiscoveryResponse(ep.Address.ToString(), ep.Port, response);
 

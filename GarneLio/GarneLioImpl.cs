@@ -165,8 +165,8 @@ namespace GarneLio
                 {
                     int bytesRead = 0;
                     int totalBytes = 0;
-                    char[] buffer = new char[1024];
                     char[] globalBuffer = new char[1024];
+                    char[] buffer = new char[1024];
 
                     DateTime start = DateTime.Now;
 
@@ -174,9 +174,9 @@ namespace GarneLio
                     {
                         do
                         {
-                            bytesRead = reader.Read(globalBuffer, 0, 1024);
+                            bytesRead = reader.Read(buffer, 0, 1024);
 
-                            Array.Copy(globalBuffer, 0, buffer, totalBytes, bytesRead);
+                            Array.Copy(buffer, 0, globalBuffer, totalBytes, bytesRead);
 
                             totalBytes += bytesRead;
 
@@ -193,7 +193,7 @@ namespace GarneLio
                     Logger.log("Response time " + (end - start).TotalMilliseconds);
                     Logger.log("Connection status 1 " + client.Connected);
 
-                    string result = new String(buffer, 0, totalBytes);
+                    string result = new String(globalBuffer, 0, totalBytes);
 
                     Logger.log("Response : " + result);
 
