@@ -174,7 +174,7 @@ namespace GarneLio
                     {
                         do
                         {
-                            bytesRead = reader.Read(buffer, 0, 1024);
+                            bytesRead = reader.Read(buffer, 0, buffer.Length);
 
                             Array.Copy(buffer, 0, globalBuffer, totalBytes, bytesRead);
 
