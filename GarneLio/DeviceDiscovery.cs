@@ -67,17 +67,20 @@ namespace GarneLio
 		 Response resp = new Response();
 
 		 Device dev;
-		 foreach (DiscoveryResponse response in responses)
+		 lock (responses)
 		 {
-			dev = new Device();
-			dev.location = response.ip;
-			dev.port = response.port;
-			dev.info = response.response;
-			resp.devices.Add(dev);
+			foreach (DiscoveryResponse response in responses)
+			{
+			   dev = new Device();
+			   dev.location = response.ip;
+			   dev.port = response.port;
+			   dev.info = response.response;
+			   resp.devices.Add(dev);
+			}
+			resp.status = "final";
+			resp.total = this.responses.Count;
+			resp.current = this.responses.Count;
 		 }
-		 resp.status = "final";
-		 resp.total = this.responses.Count;
-		 resp.current = this.responses.Count;
 		 return resp.SerializeJSon();
 	  }
 
@@ -118,7 +121,10 @@ namespace GarneLio
 	  public void runDiscovery()
 	  {
 		 status = STATUS_BUSY;
-		 responses.Clear();
+		 lock (responses)
+		 {
+			responses.Clear();
+		 }
 		 Logger.log("Starting discovery for group " + groupAddress);
 
 		 try

@@ -42,15 +42,18 @@ namespace GarneLio
 	  {
 		 Response resp = new Response();
 
-		 foreach (Device dev in mediaInfo.Values)
+		 lock (responses)
 		 {
-			resp.devices.Add(dev);
+			foreach (Device dev in mediaInfo.Values)
+			{
+			   resp.devices.Add(dev);
+			}
+
+			resp.status = ((mediaInfo.Count == responses.Count) && (responses.Count > 0)) ? "final" : "intermediate";
+
+			resp.current = mediaInfo.Count;
+			resp.total = responses.Count;
 		 }
-
-		 resp.status = ((mediaInfo.Count == responses.Count) && (responses.Count > 0)) ? "final" : "intermediate";
-
-		 resp.current = mediaInfo.Count;
-		 resp.total = responses.Count;
 		 return resp.SerializeJSon();
 	  }
 
@@ -68,6 +71,11 @@ namespace GarneLio
 
 	  public override void discover()
 	  {
+		 // a checker still treating the last discovery's locations would run beside the new one
+		 if (mediaCheckerThread != null)
+		 {
+			mediaCheckerThread.Abort();
+		 }
 		 base.discover();
 		 mediaCheckerThread = new Thread(new ThreadStart(this.runMediaCheck));
 		 mediaCheckerThread.Start();
@@ -85,7 +93,10 @@ namespace GarneLio
 	  void runMediaCheck()
 	  {
 		 Thread.Sleep(5000);
-		 mediaInfo.Clear();
+		 lock (responses)
+		 {
+			mediaInfo.Clear();
+		 }
 		 while (!DeviceDiscovery.STATUS_DONE.Equals(status) && !DeviceDiscovery.STATUS_BR_INTERRUPTED.Equals(status) && !DeviceDiscovery.STATUS_INTERRUPTED.Equals(status))
 		 {
 
@@ -135,7 +146,10 @@ namespace GarneLio
 					 if (failureCount > 1)
 					 {
 						Logger.log("MediainfoChecker - giving up for location " + location);
-						this.mediaInfo.Add(location, device);
+						lock (responses)
+						{
+						   this.mediaInfo.Add(location, device);
+						}
 					 }
 					 else
 					 {
@@ -153,11 +167,14 @@ namespace GarneLio
 			   {
 				  Logger.log("MediainfoChecker - location " + location + " treated");
 				  device.info = strInfo;
-				  if (this.mediaInfo.ContainsKey(location))
+				  lock (responses)
 				  {
-					 this.mediaInfo.Remove(location);
+					 if (this.mediaInfo.ContainsKey(location))
+					 {
+						this.mediaInfo.Remove(location);
+					 }
+					 this.mediaInfo.Add(location, device);
 				  }
-				  this.mediaInfo.Add(location, device);
 				  Logger.log("MediainfoChecker - discovered " + mediaInfo.Count + "/" + responses.Count);
 			   }
 			}

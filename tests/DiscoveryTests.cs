@@ -60,6 +60,11 @@ namespace DalviVan.Tests
 				Thread.Sleep(1000);
 				// A second init while the first discovery runs interrupts it and starts anew.
 				Assert.Equal("cb({'result':'ok'})", Service.Get("dlnadiscovery?callback=cb&discoveryTime=3&discoveryMode=init"));
+				// An init after the search is over, while the description is still to be fetched, starts anew too.
+				Thread.Sleep(4000);
+				Assert.Equal("cb({'result':'ok'})", Service.Get("dlnadiscovery?callback=cb&discoveryMode=init"));
+				// past the time the new discovery's checker starts over
+				Thread.Sleep(6000);
 
 				Response results = Service.Results("dlnadiscovery");
 				for (int i = 0; i < 30 && results.status != "final"; i++) {
