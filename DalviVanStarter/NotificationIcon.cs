@@ -36,8 +36,9 @@ namespace DalviVanStarter
 			Logger.log("Finished initializing");
 			
 			Logger.log("Starting service");
-			// The service is started from the constructor, so the starter page opens and the
-			// balloon shows before the icon is made visible in Main.
+			// The icon is made visible before the service is started from the constructor, so
+			// its balloon shows.
+			notifyIcon.Visible = true;
 			startService();
 		}
 
@@ -102,7 +103,7 @@ namespace DalviVanStarter
 				
 				String initUrl = DalviVanRegistry.GetUrl();
 				// The browser opens only after Open succeeds. If Process.Start throws, the catch
-				// resets the icon to stopped while the host is still open and started stays true.
+				// keeps the started icon, as the host is still open and started stays true.
 				Process.Start(initUrl);
 				
 			} catch (Exception ex) {
@@ -110,7 +111,7 @@ namespace DalviVanStarter
 				Logger.log(ex.Message);
 				Logger.log(ex.StackTrace);
 				resources = new System.ComponentModel.ComponentResourceManager(typeof(NotificationIcon));
-				notifyIcon.Icon = (Icon)resources.GetObject("stopped");
+				notifyIcon.Icon = (Icon)resources.GetObject(started ? "started" : "stopped");
 				notifyIcon.BalloonTipText = "Error starting GarneLio";
 				notifyIcon.ShowBalloonTip(1);
 			}
@@ -147,7 +148,10 @@ namespace DalviVanStarter
 		}
 		
 		void menuStartClick(object sender, EventArgs e) {
-			startService();
+			// a second host could not open on the port and would take the running one's place
+			if( !started ) {
+				startService();
+			}
 		}
 		
 		void menuStopClick(object sender, EventArgs e) {
@@ -164,6 +168,7 @@ namespace DalviVanStarter
 			if( settings.ShowDialog() == DialogResult.OK ) {
 				restartService();
 			}
+			settings.Dispose();
 		}
 		
 		void IconDoubleClick(object sender, EventArgs e) {

@@ -26,6 +26,8 @@ namespace DalviVan.Tests
 			NotificationIcon icon = Service.Start();
 			AssertInfo(Service.Get("getinfo?callback=cb"));
 
+			// Start while started leaves the running service to Stop.
+			Service.Click(icon, "Start");
 			Service.Click(icon, "Stop");
 			WebException refused = Assert.Throws<WebException>(() => Service.Get("getinfo?callback=cb"));
 			Assert.Equal(WebExceptionStatus.ConnectFailure, refused.Status);
