@@ -123,7 +123,9 @@ namespace GarneLio
                         {
                             Logger.log("Ouch, need to create a new connection");
                             Logger.log(e2.Message);
+                            client.Close();
                             client = new TcpClient(ip, port);
+                            clients[ip + ":" + port] = client;
                         }
 
                         stream = client.GetStream();
@@ -176,6 +178,8 @@ namespace GarneLio
                         {
                             bytesRead = reader.Read(buffer, 0, buffer.Length);
 
+                            if (totalBytes + bytesRead > globalBuffer.Length)
+                                Array.Resize(ref globalBuffer, totalBytes + bytesRead);
                             Array.Copy(buffer, 0, globalBuffer, totalBytes, bytesRead);
 
                             totalBytes += bytesRead;
