@@ -7,6 +7,7 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Collections.Generic;
 
@@ -26,6 +27,9 @@ namespace GarneLio
 
         private static Encoding iso_8859_1 = Encoding.GetEncoding("iso-8859-1");
         private static Encoding utf_8 = Encoding.UTF8;
+
+        // the callback is answered as script, so it may only name a function
+        private static Regex rgxCallback = new Regex("^[A-Za-z0-9_$.]*$");
 
         private static Dictionary<string, TcpClient> clients = new Dictionary<string, TcpClient>();
 
@@ -77,6 +81,8 @@ namespace GarneLio
             Logger.log("callback : " + callback);
             Logger.log("command : " + command);
             Logger.log("timeout : " + timeout);
+            if (callback != null && !rgxCallback.IsMatch(callback))
+                return new MemoryStream(utf_8.GetBytes(ERROR_TEMPLATE.Replace("?", "invalid callback")));
 
             try
             {
@@ -233,7 +239,7 @@ namespace GarneLio
                 }
             }
 
-            string resp = callback + RESP_TEMPLATE.Replace("?", response);
+            string resp = callback + RESP_TEMPLATE.Replace("?", response.Replace("\\", "\\\\").Replace("'", "\\'"));
 
             Logger.log("Sending response to client " + resp);
 
@@ -245,6 +251,8 @@ namespace GarneLio
         public Stream getinfo(string callback)
         {
             Logger.log("callback : " + callback);
+            if (callback != null && !rgxCallback.IsMatch(callback))
+                return new MemoryStream(utf_8.GetBytes(ERROR_TEMPLATE.Replace("?", "invalid callback")));
 
             NetworkInfo networkInfo = NetworkInfo.getNetworkInfo();
 
@@ -264,6 +272,8 @@ namespace GarneLio
         public Stream gcdiscovery(string callback, int discoveryTime, string discoveryMode)
         {
             DeviceDiscovery impl = null;
+            if (callback != null && !rgxCallback.IsMatch(callback))
+                return new MemoryStream(utf_8.GetBytes(ERROR_TEMPLATE.Replace("?", "invalid callback")));
 
             if (!deviceDiscoveries.TryGetValue(DISCOVERY_GC, out impl)) {
                 impl = new GCDiscovery(discoveryTime);
@@ -311,6 +321,8 @@ namespace GarneLio
         public Stream dlnadiscovery(string callback, int discoveryTime, string discoveryMode)
         {
             DeviceDiscovery impl = null;
+            if (callback != null && !rgxCallback.IsMatch(callback))
+                return new MemoryStream(utf_8.GetBytes(ERROR_TEMPLATE.Replace("?", "invalid callback")));
 
             
 

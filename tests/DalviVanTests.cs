@@ -88,7 +88,9 @@ namespace DalviVan.Tests
 			DalviVanRegistry.SetExtIp("127.0.0.1");
 			DalviVanRegistry.SetExtPort(Port);
 			Assert.Equal("cb({'result':'reply to d0x0D'})", Service.Get("dalvivan?command=d%0D&callback=cb"));
-			Assert.Equal(new[] { "a\r", "b\r", "c\r", "d\r" }, received);
+			Assert.Equal("cb({'result':'reply to it\\'s0x0D'})", Service.Get("dalvivan?command=it's%0D&callback=cb"));
+			Assert.Equal("({'error':'invalid callback'})", Service.Get("dalvivan?command=f%0D&callback=c-b"));
+			Assert.Equal(new[] { "a\r", "b\r", "c\r", "d\r", "it's\r" }, received);
 
 			string refused = Service.Get("dalvivan?ip=127.0.0.1&port=" + Service.FreePort() + "&command=e%0D&callback=cb");
 			Assert.Contains("Connection refused", refused);
